@@ -552,7 +552,7 @@ namespace _velriLix
                 {
                     startScan();
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is ThreadAbortException))
                 {
                     startScan();
                 }
