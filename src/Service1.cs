@@ -655,7 +655,7 @@ namespace _velriLix
             {
                 //      0|0~0~0~0~0~0|300|500|5|500|5.3.6.1.2.1.1.1>5.3.6.1.2.1.1.18>5.3.6.1.2.1.1.20>5.3.6.1.2.1.1.21>5.3.6.1.2.1.1.6>5.3.6.1.2.1.1.7|0|0
                 returnElements = returnJSONText.Split('|');
-                if (returnElements.Length >= 6)
+                if (returnElements.Length >= 9)
                 {
                     userID = returnElements[0];
                     ipData = returnElements[1].Split('~');
@@ -850,14 +850,14 @@ namespace _velriLix
                         {
                             string[] theQueues=System.Text.RegularExpressions.Regex.Split(theModelData, "::::");
                            
-                            //don't duplicate
+                            //don't duplicate; one ping thread at a time, so no host is lost
+                            lock (this)
                             try
                             {
                                 if (fullAuditQueues == null)
                                 {
-                                    fullAuditQueues = "[[[" + theIP + "::::" + theQueues[1] + "]]]";
+                                    fullAuditQueues = "";
                                 }
-                                else
                                 {
                                     if (fullAuditQueues.IndexOf("[[[" + theIP + "::::" + theQueues[1] + "]]]") < 0)
                                     {
