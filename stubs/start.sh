@@ -13,8 +13,10 @@ export PORTAL_RECORDS=${PORTAL_RECORDS:-$run/records.jsonl}
 
 alive() { [ -f "$run/$1.pid" ] && kill -0 "$(cat "$run/$1.pid")" 2>/dev/null; }
 
+# Each certificate gets a subject of its own: cert-sync drops an earlier trusted certificate of
+# the same subject without adding the new one.
 if [ ! -f "$run/portal.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=portal.vendor.example \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=portal.vendor.example/O=valraTor stand-in $(date +%s)" \
     -addext subjectAltName=DNS:portal.vendor.example -keyout "$run/portal.key" -out "$run/portal.pem" 2>/dev/null
   cert-sync --user "$run/portal.pem" >/dev/null
 fi
