@@ -26,6 +26,8 @@ public sealed class ServiceRun : IDisposable
     public ServiceRun(string account)
     {
         Install(account, "secret");
+        using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\valraTor", true))
+            key.DeleteValue("fullAuditData", false);
         File.Delete(Updater);
         recordsBefore = AllRecords().Count;
         var start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + eventLogDir + ".lock -m:valraTor " + Exe) { UseShellExecute = false };

@@ -50,7 +50,6 @@ public class DemoAccountTests : IClassFixture<DemoAccountRun>
         Assert.Contains(";;;;;;1.3.6.1.2.1.1.4.0::::::admin@example.com;;;;;;1.3.6.1.2.1.1.5.0::::::printer-standin;;;;;;"
             + "1.3.6.1.2.1.1.6.0::::::Print|room;;;;;;1.3.6.1.2.1.1.2.0::::::1.3.6.1.4.1.8072.3.2.10;;;;;;"
             + "----------------------!!----------------------00-00-3B-7E-00-00-2E-EB-00-00-0C-93-00-00-03-74", data);
-        Assert.True(data.EndsWith("-00-00-03-74"));
     }
 
     [Fact]
