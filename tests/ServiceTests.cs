@@ -55,12 +55,12 @@ public class DemoAccountTests : IClassFixture<DemoAccountRun>
     [Fact]
     public void AuditNamesEachNonPrinterOnce()
     {
-        var computers = ServiceRun.WaitFor(() => run.Records("addComputer").Count >= 2 ? run.Records("addComputer") : null, 30);
+        var computers = ServiceRun.WaitFor(() => { var found = run.Records("addComputer"); return found.Count >= 2 ? found : null; }, 30);
 
         Assert.NotNull(computers);
         Assert.Equal(new[] { "127.0.0.1=localhost", "127.0.0.3=127.0.0.3" },
             computers.Select(c => c["theIP"] + "=" + c["theHostName"]).OrderBy(c => c));
-        string audit = ServiceRun.WaitFor(() => ServiceRun.Registry("fullAuditData").Contains("127.0.0.3") ? ServiceRun.Registry("fullAuditData") : null, 10);
+        string audit = ServiceRun.WaitFor(() => { string stored = ServiceRun.Registry("fullAuditData"); return stored.Contains("127.0.0.3") ? stored : null; }, 10);
         Assert.Contains("[[[127.0.0.1::::localhost]]]", audit);
         Assert.Contains("[[[127.0.0.3::::127.0.0.3]]]", audit);
     }
