@@ -123,32 +123,27 @@ namespace _velriLix
 
             /**** Create SNMP sub lengths ****/
 
-            Byte[] Packet = new Byte[8
-                + SNMP_Version.Length
-                + SNMP_Community.Length
-                + SNMP_RequestID.Length
-                + SNMP_Error.Length
-                + SNMP_Index.Length
-                + SNMP_ObjectID.Length
-                + SNMP_Value.Length];
-            // The content length excludes this header's own two bytes.
-            Byte[] SNMP_Main_Header = SNMPSequence((long)SnmpPacketType.SNMP, Packet.Length - 2);
+            // Each header's length counts the headers inside it, so they are made from the
+            // innermost out: a header takes more than two bytes once its content reaches 128.
+            int Data_Header_Len = SNMP_Value.Length + SNMP_ObjectID.Length;
+            Byte[] SNMP_Data_Header = SNMPSequence((long)SnmpType.Sequence, Data_Header_Len);
 
-            // The 6 is the varbind list header (2), the varbind header (2) and the Null value (2).
-            int Tmp_Len = 6
+            int Variable_Header_Len = SNMP_Data_Header.Length + Data_Header_Len;
+            Byte[] SNMP_Variable_Header = SNMPSequence((long)SnmpType.Sequence, Variable_Header_Len);
+
+            int Tmp_Len = SNMP_Variable_Header.Length + Variable_Header_Len
                 + SNMP_RequestID.Length
                 + SNMP_Error.Length
-                + SNMP_Index.Length
-                + SNMP_ObjectID.Length;
+                + SNMP_Index.Length;
             // PacketType supplies the PDU tag, so the caller chooses the request kind.
             Byte[] SNMP_GetResponse_Header = SNMPSequence((int)PacketType, Tmp_Len);
 
-            // The 4 is the varbind header plus the Null value.
-            int Variable_Header_Len = 4 + SNMP_ObjectID.Length;
-            Byte[] SNMP_Variable_Header = SNMPSequence((long)SnmpType.Sequence, Variable_Header_Len);
+            int Main_Len = SNMP_GetResponse_Header.Length + Tmp_Len
+                + SNMP_Version.Length
+                + SNMP_Community.Length;
+            Byte[] SNMP_Main_Header = SNMPSequence((long)SnmpPacketType.SNMP, Main_Len);
 
-            int Data_Header_Len = 2 + SNMP_ObjectID.Length;
-            Byte[] SNMP_Data_Header = SNMPSequence((long)SnmpType.Sequence, Data_Header_Len);
+            Byte[] Packet = new Byte[SNMP_Main_Header.Length + Main_Len];
 
             /********** Copy components to packet mem block ***********/
 
@@ -177,17 +172,19 @@ namespace _velriLix
         private void AddSNMPLength(ref ArrayList B, int Len)
         {
             // Prepends the length field to B, in front of any content B already holds. Lengths
-            // under 256 take a single byte.
+            // under 128 take a single byte; longer ones take 0x80 plus the count of the
+            // big-endian bytes that follow, so 300 becomes 82 01 2C.
             int Pos = 0;
+            bool Long = Len > 0x7f;
 
-            B.Insert(Pos++, (Byte)(Len & 0xff));
+            B.Insert(0, (Byte)(Len & 0xff)); Pos++;
             Len >>= 8;
             while (Len != 0)
             {
-                B.Insert(Pos++, (Byte)(Len & 0xff));
+                B.Insert(0, (Byte)(Len & 0xff)); Pos++;
                 Len >>= 8;
             }
-            if (Pos > 1) B.Insert(0, (Byte)(0x80 | B.Count));
+            if (Long) B.Insert(0, (Byte)(0x80 | Pos));
         }
 
         /*** Encoding packet items into SNMP bytes ***/
@@ -198,12 +195,15 @@ namespace _velriLix
             ArrayList B = new ArrayList();
 
             // A do-while loop, so zero still produces one content byte and encodes as 02 01 00.
-            // For example, 300 encodes as 02 02 01 2C.
+            // For example, 300 encodes as 02 02 01 2C. It stops once the rest is only sign, so
+            // 200 keeps a leading zero (02 02 00 C8) and -1 encodes as 02 01 FF.
+            Byte Last;
             do
             {
-                B.Insert(0, (Byte)(Val & 0xff));
+                Last = (Byte)(Val & 0xff);
+                B.Insert(0, Last);
                 Val >>= 8;
-            } while (Val != 0);
+            } while (!((Val == 0 && Last < 0x80) || (Val == -1 && Last >= 0x80)));
 
             AddSNMPLength(ref B, B.Count);
 
@@ -431,9 +431,9 @@ namespace _velriLix
                     Month = Packet[Pos + 2],
                     Day = Packet[Pos + 3];
 
-                // The layout is accepted only when the year is between 1991 and 2019 and the month
+                // The layout is accepted only when the year is between 1991 and 2099 and the month
                 // and day are in range. The eighth byte is printed without padding.
-                if (Year < 2020 && Year > 1990 && Month < 13 && Day < 32)
+                if (Year < 2100 && Year > 1990 && Month < 13 && Day < 32)
                 {
 
                     Int32 Hour = Packet[Pos + 4],

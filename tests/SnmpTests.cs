@@ -42,6 +42,8 @@ public class SnmpTests
 
         Assert.Equal(Hex("30 26 02 01 00 04 06 70 75 62 6C 69 63 A0 19 02 01 01 02 01 00 02 01 00 30 0E 30 0C 06 08 2B 06 01 02 01 01 01 00 05 00"),
             packet.GetBytes());
+        packet = new SNMPPacket { PacketType = SnmpType.GetRequestPDU, Community = "public", ObjectID = "1.3.6.1.2.1.1.1.0", RequestID = 200 };
+        Assert.Equal(Hex("A0 1A 02 02 00 C8"), packet.GetBytes().Skip(13).Take(6).ToArray());
     }
 
     [Fact]
@@ -63,6 +65,7 @@ public class SnmpTests
     [InlineData("04 05 4C 61 73 65 72", "Laser")]
     [InlineData("04 06 00 1B 2C 3D 4E 5F", "00-1B-2C-3D-4E-5F")]
     [InlineData("04 08 07 D0 01 0F 0A 1E 00 05", "2000-01-15 10:30:00.5")]
+    [InlineData("04 08 07 E8 03 0F 0A 1E 00 05", "2024-03-15 10:30:00.5")]
     [InlineData("40 04 C0 A8 01 0A", "192.168.1.10")]
     [InlineData("43 03 05 7E 40", "01:00:00")]
     [InlineData("41 02 01 2C", "300")]
@@ -112,6 +115,19 @@ public class SnmpTests
         var packet = new SNMPPacket { PacketType = SnmpType.GetRequestPDU, Community = "public", ObjectID = "1.3.6.1.2.1.25.3.2.1.2.1" };
 
         Assert.Equal("1.3.6.1.2.1.25.3.1.5", socket.Send("127.0.0.2", packet).Value);
+    }
+
+    // 40 arcs of three bytes make lengths of 128 to 255, 90 arcs lengths of 256 and more.
+    [Theory]
+    [InlineData(40)]
+    [InlineData(90)]
+    public void LongRequestsReachTheStandInPrinter(int arcs)
+    {
+        var socket = new SNMPSocket { SocketTimeout = 2000 };
+        var packet = new SNMPPacket { PacketType = SnmpType.GetNextRequestPDU, Community = "public",
+            ObjectID = "1.3.6.1.2.1.1.1.0" + string.Concat(Enumerable.Repeat(".16384", arcs)) };
+
+        Assert.Equal("1.3.6.1.2.1.1.2.0", socket.Send("127.0.0.2", packet).ObjectID);
     }
 
     [Fact]
