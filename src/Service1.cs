@@ -93,7 +93,7 @@ namespace _velriLix
             try
             {
 
-                printersFoundDat = new ArrayList();
+                printersFoundDat = ArrayList.Synchronized(new ArrayList());
                 // Create and start a worker thread. 
                 ThreadStart job = new ThreadStart(mainThread);
                 workerThread = new Thread(job);
@@ -123,286 +123,290 @@ namespace _velriLix
 
         protected void checkUpdaterVer()
         {
-            //10 second start timer for updater checker thread
-            System.Threading.Thread.Sleep(10000);
-            ServiceController thisService = new ServiceController("3DPVUPSVC");
-            //get updater version from the server
-
-            try
+            while (true)
             {
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\valraTor", true);
-                string thisUpdaterVer = "";
-                if (key.GetValue("updaterVersion") != null)
-                {
-                    thisUpdaterVer = key.GetValue("updaterVersion").ToString();
-                }
+                //10 second start timer for updater checker thread
+                System.Threading.Thread.Sleep(10000);
+                ServiceController thisService = new ServiceController("3DPVUPSVC");
+                //get updater version from the server
 
-                if (key.GetValue("proxyType") != null)
-                {
-                    proxyType = key.GetValue("proxyType").ToString();
-                }
-                else
-                {
-                    proxyType = "999";
-                }
-
-                if (proxyType == "0")
-                {
-                    proxyAddress = "";
-                    proxyPort = "";
-                    proxyUsername = "";
-                    proxyPassword = "";
-                }
-                if (proxyType == "1")
-                {
-                    proxyAddress = "";
-                    proxyPort = "";
-                    proxyUsername = "";
-                    proxyPassword = "";
-                }
-                if (proxyType == "2" || proxyType == "999")
-                {
-                    if (key.GetValue("proxyAddress") != null && key.GetValue("proxyUsername") != null && key.GetValue("proxyPassword") != null)
-                    {
-                        if (key.GetValue("proxyAddress").ToString().Length > 1)
-                        {
-                            proxyAddress = key.GetValue("proxyAddress").ToString();
-                        }
-                        if (key.GetValue("proxyPort") != null)
-                        {
-                            if (key.GetValue("proxyPort").ToString().Length > 1)
-                            {
-                                proxyAddress = "http://" + proxyAddress + ":" + key.GetValue("proxyPort").ToString();
-                            }
-
-                        }
-                        if (key.GetValue("proxyUsername").ToString().Length > 1 && key.GetValue("proxyPassword").ToString().Length > 1)
-                        {
-                            proxyUsername = key.GetValue("proxyUsername").ToString();
-                            proxyPassword = key.GetValue("proxyPassword").ToString();
-                        }
-                    }
-                }
-
-                // grab updaterVersion
-                Byte[] readBuff = new Byte[8192];
-                System.Net.HttpWebRequest theHTTPRequest = null;
-                String uri = "https://portal.vendor.example/3dpvserver/checkUpdateVer.asp?rnd=" + (new Random().Next().ToString());
-                theHTTPRequest = (HttpWebRequest)WebRequest.Create(uri);
-
-                theHTTPRequest.Method = "POST";
-                if (proxyAddress != null && (proxyType == "2" || proxyType == "999"))
-                {
-                    WebProxy myProxy = new WebProxy();
-                    Uri newUri = new Uri(proxyAddress);
-                    myProxy.Address = newUri;
-                    if (proxyUsername != null && proxyPassword != null)
-                    {
-                        myProxy.Credentials = null;
-                        myProxy.Credentials = new NetworkCredential(proxyUsername, proxyPassword);
-                    }
-                    theHTTPRequest.Proxy = myProxy;
-                }
-
-                if (proxyType == "1")
-                {
-                    IWebProxy theProxy = WebRequest.GetSystemWebProxy();
-                    theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
-                    theHTTPRequest.Proxy = theProxy;
-                }
-                theHTTPRequest.KeepAlive = false;
-                String thePostData = "";
-                var encoding = new ASCIIEncoding();
-                byte[] data = encoding.GetBytes(thePostData);
-
-                theHTTPRequest.ContentType = "application/x-www-form-urlencoded";
-                theHTTPRequest.ContentLength = data.Length;
-                // write the data
-                Stream newStream = theHTTPRequest.GetRequestStream();
-                newStream.Write(data, 0, data.Length);
-                newStream.Close();
-                newStream = null;
-
-
-                System.Net.HttpWebResponse theHTTPResponse = (HttpWebResponse)theHTTPRequest.GetResponse();
-                Stream theResponseStream = theHTTPResponse.GetResponseStream();
-
-
-                string returnHTTPText = null;
-                int count = 0;
-
-                do
-                {
-                    // fill the buffer with data
-                    count = theResponseStream.Read(readBuff, 0, readBuff.Length);
-
-                    // make sure we read some data
-                    if (count != 0)
-                    {
-                        // translate from bytes to ASCII text
-                        returnHTTPText = returnHTTPText + System.Text.Encoding.ASCII.GetString(readBuff, 0, count).ToString();
-                    }
-                }
-                while (count > 0);
-                theResponseStream.Close();
-                theResponseStream = null;
-                string latestVer = returnHTTPText;
-
-                thisService.Refresh();
-
-
-
-                if (thisUpdaterVer != latestVer)
-                {
-                    int doUpdate = 1;
-                    //stop service
-                    if (thisService.Status == ServiceControllerStatus.Running)
-                    {
-                        try
-                        {
-                            thisService.Stop();
-                            thisService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(120000));
-                            System.Threading.Thread.Sleep(120000);
-                        }
-                        catch (Exception e)
-                        {
-                            doUpdate = 0;
-                        }
-                    }
-
-                    if (doUpdate == 1)
-                    {
-                        //grab the updater service from the server
-                        string remoteSyncService = "https://portal.vendor.example/3dpvserver/client/3dpvupsvc.rar";
-                        string localSyncService = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + "/3dpvupsvc.exe";
-                        WebClient Client = new WebClient();
-
-                        if (proxyAddress != null && (proxyType == "2" || proxyType == "999"))
-                        {
-                            WebProxy myProxy = new WebProxy();
-                            Uri newUri = new Uri(proxyAddress);
-                            myProxy.Address = newUri;
-                            if (proxyUsername != null && proxyPassword != null)
-                            {
-                                myProxy.Credentials = null;
-                                myProxy.Credentials = new NetworkCredential(proxyUsername, proxyPassword);
-                            }
-                            Client.Proxy = myProxy;
-                        }
-
-                        if (proxyType == "1")
-                        {
-                            IWebProxy theProxy = WebRequest.GetSystemWebProxy();
-                            theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
-                            Client.Proxy = theProxy;
-                        }
-                        int doChange = 0;
-                        try
-                        {
-                            Client.DownloadFile(remoteSyncService, localSyncService);
-                        }
-                        catch (Exception e)
-                        {
-                            doChange = 1;
-                        }
-
-
-                        //start service
-                        try
-                        {
-                            thisService.Start();
-                        }
-                        catch (Exception e)
-                        {
-                            doChange = 1;
-                        }
-
-                        if (doChange == 0)
-                        {
-                            key.SetValue("updaterVersion", latestVer);
-                        }
-
-                    }
-
-                }
-
-            }
-            catch (Exception e)
-            {
-
-            }
-
-            //if server is stopped - start it
-            if (thisService.Status != ServiceControllerStatus.Running)
-            {
-                TimeSpan timeout = TimeSpan.FromMilliseconds(5000);
                 try
                 {
-                    thisService.Start();
+                    Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\valraTor", true);
+                    string thisUpdaterVer = "";
+                    if (key.GetValue("updaterVersion") != null)
+                    {
+                        thisUpdaterVer = key.GetValue("updaterVersion").ToString();
+                    }
+
+                    if (key.GetValue("proxyType") != null)
+                    {
+                        proxyType = key.GetValue("proxyType").ToString();
+                    }
+                    else
+                    {
+                        proxyType = "999";
+                    }
+
+                    if (proxyType == "0")
+                    {
+                        proxyAddress = "";
+                        proxyPort = "";
+                        proxyUsername = "";
+                        proxyPassword = "";
+                    }
+                    if (proxyType == "1")
+                    {
+                        proxyAddress = "";
+                        proxyPort = "";
+                        proxyUsername = "";
+                        proxyPassword = "";
+                    }
+                    if (proxyType == "2" || proxyType == "999")
+                    {
+                        if (key.GetValue("proxyAddress") != null && key.GetValue("proxyUsername") != null && key.GetValue("proxyPassword") != null)
+                        {
+                            if (key.GetValue("proxyAddress").ToString().Length > 1)
+                            {
+                                proxyAddress = key.GetValue("proxyAddress").ToString();
+                            }
+                            if (key.GetValue("proxyPort") != null)
+                            {
+                                if (key.GetValue("proxyPort").ToString().Length > 1)
+                                {
+                                    proxyAddress = "http://" + proxyAddress + ":" + key.GetValue("proxyPort").ToString();
+                                }
+
+                            }
+                            if (key.GetValue("proxyUsername").ToString().Length > 1 && key.GetValue("proxyPassword").ToString().Length > 1)
+                            {
+                                proxyUsername = key.GetValue("proxyUsername").ToString();
+                                proxyPassword = key.GetValue("proxyPassword").ToString();
+                            }
+                        }
+                    }
+
+                    // grab updaterVersion
+                    Byte[] readBuff = new Byte[8192];
+                    System.Net.HttpWebRequest theHTTPRequest = null;
+                    String uri = "https://portal.vendor.example/3dpvserver/checkUpdateVer.asp?rnd=" + (new Random().Next().ToString());
+                    theHTTPRequest = (HttpWebRequest)WebRequest.Create(uri);
+
+                    theHTTPRequest.Method = "POST";
+                    if (proxyAddress != null && (proxyType == "2" || proxyType == "999"))
+                    {
+                        WebProxy myProxy = new WebProxy();
+                        Uri newUri = new Uri(proxyAddress);
+                        myProxy.Address = newUri;
+                        if (proxyUsername != null && proxyPassword != null)
+                        {
+                            myProxy.Credentials = null;
+                            myProxy.Credentials = new NetworkCredential(proxyUsername, proxyPassword);
+                        }
+                        theHTTPRequest.Proxy = myProxy;
+                    }
+
+                    if (proxyType == "1")
+                    {
+                        IWebProxy theProxy = WebRequest.GetSystemWebProxy();
+                        theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
+                        theHTTPRequest.Proxy = theProxy;
+                    }
+                    theHTTPRequest.KeepAlive = false;
+                    String thePostData = "";
+                    var encoding = new ASCIIEncoding();
+                    byte[] data = encoding.GetBytes(thePostData);
+
+                    theHTTPRequest.ContentType = "application/x-www-form-urlencoded";
+                    theHTTPRequest.ContentLength = data.Length;
+                    // write the data
+                    Stream newStream = theHTTPRequest.GetRequestStream();
+                    newStream.Write(data, 0, data.Length);
+                    newStream.Close();
+                    newStream = null;
+
+
+                    System.Net.HttpWebResponse theHTTPResponse = (HttpWebResponse)theHTTPRequest.GetResponse();
+                    Stream theResponseStream = theHTTPResponse.GetResponseStream();
+
+
+                    string returnHTTPText = null;
+                    int count = 0;
+
+                    do
+                    {
+                        // fill the buffer with data
+                        count = theResponseStream.Read(readBuff, 0, readBuff.Length);
+
+                        // make sure we read some data
+                        if (count != 0)
+                        {
+                            // translate from bytes to ASCII text
+                            returnHTTPText = returnHTTPText + System.Text.Encoding.ASCII.GetString(readBuff, 0, count).ToString();
+                        }
+                    }
+                    while (count > 0);
+                    theResponseStream.Close();
+                    theResponseStream = null;
+                    string latestVer = returnHTTPText;
+
+                    thisService.Refresh();
+
+
+
+                    if (thisUpdaterVer != latestVer)
+                    {
+                        int doUpdate = 1;
+                        //stop service
+                        if (thisService.Status == ServiceControllerStatus.Running)
+                        {
+                            try
+                            {
+                                thisService.Stop();
+                                thisService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(120000));
+                                System.Threading.Thread.Sleep(120000);
+                            }
+                            catch (Exception e)
+                            {
+                                doUpdate = 0;
+                            }
+                        }
+
+                        if (doUpdate == 1)
+                        {
+                            //grab the updater service from the server
+                            string remoteSyncService = "https://portal.vendor.example/3dpvserver/client/3dpvupsvc.rar";
+                            string localSyncService = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + "/3dpvupsvc.exe";
+                            WebClient Client = new WebClient();
+
+                            if (proxyAddress != null && (proxyType == "2" || proxyType == "999"))
+                            {
+                                WebProxy myProxy = new WebProxy();
+                                Uri newUri = new Uri(proxyAddress);
+                                myProxy.Address = newUri;
+                                if (proxyUsername != null && proxyPassword != null)
+                                {
+                                    myProxy.Credentials = null;
+                                    myProxy.Credentials = new NetworkCredential(proxyUsername, proxyPassword);
+                                }
+                                Client.Proxy = myProxy;
+                            }
+
+                            if (proxyType == "1")
+                            {
+                                IWebProxy theProxy = WebRequest.GetSystemWebProxy();
+                                theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
+                                Client.Proxy = theProxy;
+                            }
+                            int doChange = 0;
+                            try
+                            {
+                                Client.DownloadFile(remoteSyncService, localSyncService);
+                            }
+                            catch (Exception e)
+                            {
+                                doChange = 1;
+                            }
+
+
+                            //start service
+                            try
+                            {
+                                thisService.Start();
+                            }
+                            catch (Exception e)
+                            {
+                                doChange = 1;
+                            }
+
+                            if (doChange == 0)
+                            {
+                                key.SetValue("updaterVersion", latestVer);
+                            }
+
+                        }
+
+                    }
+
                 }
                 catch (Exception e)
                 {
 
                 }
+
+                //if server is stopped - start it
+                if (thisService.Status != ServiceControllerStatus.Running)
+                {
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(5000);
+                    try
+                    {
+                        thisService.Start();
+                    }
+                    catch (Exception e)
+                    {
+
+                    }
+                }
+
+
+                // Do nothing for checkForUpdatesTimer seconds.
+                System.Threading.Thread.Sleep(checkForUpdatesTimer);
+
             }
-
-
-            // Do nothing for checkForUpdatesTimer seconds.
-            System.Threading.Thread.Sleep(checkForUpdatesTimer);
-
-            checkUpdaterVer();
         }
 
         protected void checkThread()
         {
-            //sleep for 30 seconds
-            System.Threading.Thread.Sleep(30000);
-
-            try
+            while (true)
             {
-                //check worker thread
-                if (workerThread.ThreadState != System.Threading.ThreadState.Running && workerThread.ThreadState != System.Threading.ThreadState.WaitSleepJoin)
+                //sleep for 30 seconds
+                System.Threading.Thread.Sleep(30000);
+
+                try
                 {
-                    //restart worker thread
-                    try
+                    //check worker thread
+                    if (workerThread.ThreadState != System.Threading.ThreadState.Running && workerThread.ThreadState != System.Threading.ThreadState.WaitSleepJoin)
                     {
-                        System.Threading.ThreadState theStatus=workerThread.ThreadState;
-                        ThreadStart job = new ThreadStart(mainThread);
-                        workerThread = new Thread(job);
-                        workerThread.Name = "WorkerThread";
-                        workerThread.Start();
+                        //restart worker thread
+                        try
+                        {
+                            System.Threading.ThreadState theStatus=workerThread.ThreadState;
+                            ThreadStart job = new ThreadStart(mainThread);
+                            workerThread = new Thread(job);
+                            workerThread.Name = "WorkerThread";
+                            workerThread.Start();
+                        }
+                        catch (Exception e)
+                        {
+                            System.Diagnostics.Trace.WriteLine("Restart Worker Thread error: " + e.ToString());
+                        }
                     }
-                    catch (Exception e)
-                    {
-                        System.Diagnostics.Trace.WriteLine("Restart Worker Thread error: " + e.ToString());
-                    }
-                }
 
-                //check updater thread
-                if (checkUpdaterThread.ThreadState != System.Threading.ThreadState.Running && checkUpdaterThread.ThreadState != System.Threading.ThreadState.WaitSleepJoin)
+                    //check updater thread
+                    if (checkUpdaterThread.ThreadState != System.Threading.ThreadState.Running && checkUpdaterThread.ThreadState != System.Threading.ThreadState.WaitSleepJoin)
+                    {
+                        //restart updater thread
+                        try
+                        {
+                            System.Threading.ThreadState theStatus = checkUpdaterThread.ThreadState;
+                            ThreadStart job = new ThreadStart(checkUpdaterVer);
+                            checkUpdaterThread = new Thread(job);
+                            checkUpdaterThread.Name = "UpdaterThread";
+                            checkUpdaterThread.Start();
+                        }
+                        catch (Exception e)
+                        {
+                            System.Diagnostics.Trace.WriteLine("Restart Updater Thread error: " + e.ToString());
+                        }
+                    }
+
+                }
+                catch (Exception e)
                 {
-                    //restart updater thread
-                    try
-                    {
-                        System.Threading.ThreadState theStatus = checkUpdaterThread.ThreadState;
-                        ThreadStart job = new ThreadStart(checkUpdaterVer);
-                        checkUpdaterThread = new Thread(job);
-                        checkUpdaterThread.Name = "UpdaterThread";
-                        checkUpdaterThread.Start();
-                    }
-                    catch (Exception e)
-                    {
-                        System.Diagnostics.Trace.WriteLine("Restart Updater Thread error: " + e.ToString());
-                    }
+
                 }
-
+                //and restart
             }
-            catch (Exception e)
-            {
-
-            }
-            //and restart
-            checkThread();
 
         }
 
@@ -610,7 +614,7 @@ namespace _velriLix
 
 
 
-            thePostData = "un=" + username + "&ip=" + finalIP + "&version=" + version + "&ipData=" + initIPDat + "&location=" + ourLocation + "&hostName=" + thisComputerHostName;
+            thePostData = "un=" + WebUtility.UrlEncode(username) + "&ip=" + WebUtility.UrlEncode(finalIP) + "&version=" + WebUtility.UrlEncode(version) + "&ipData=" + WebUtility.UrlEncode(initIPDat) + "&location=" + WebUtility.UrlEncode(ourLocation) + "&hostName=" + WebUtility.UrlEncode(thisComputerHostName);
             var encoding = new ASCIIEncoding();
             byte[] data = encoding.GetBytes(thePostData);
 
@@ -628,7 +632,7 @@ namespace _velriLix
             Stream theResponseStream = theHTTPResponse.GetResponseStream();
 
 
-            returnJSONText = null;
+            returnJSONText = "";
             int count = 0;
 
             do
@@ -697,48 +701,52 @@ namespace _velriLix
 
         private void startScan()
         {
-
-            //loop through the ip ranges
-
-            currIPrng = 0;
-            totIPrng = ipData.Length - 2;
-
-            while (currIPrng <= totIPrng)
+            while (true)
             {
-                try
+
+                //loop through the ip ranges
+
+                currIPrng = 0;
+                totIPrng = ipData.Length - 2;
+
+                while (currIPrng <= totIPrng)
                 {
-                    string theIP = ipData[currIPrng].Split(',')[0];
-                    string[] startIPDat = theIP.Split('.');
-                    string endIP = ipData[currIPrng].Split(',')[1];
-                    currIPCnt = 0;
-
-
-
-                    string loopIP = "";
-
-                    while (loopIP.ToString() != endIP)
+                    try
                     {
-                        loopIP = startIPDat[0] + "." + startIPDat[1] + "." + startIPDat[2] + "." + (Convert.ToInt32(startIPDat[3]) + currIPCnt);
-                        object theQuery = loopIP;
-                        Thread pingThread = new Thread(new ParameterizedThreadStart(OnTimedEvent));
-                        pingThread.Start(theQuery);
-                        currIPCnt++;
+                        string theIP = ipData[currIPrng].Split(',')[0];
+                        string[] startIPDat = theIP.Split('.');
+                        string endIP = ipData[currIPrng].Split(',')[1];
+                        currIPCnt = 0;
+
+
+
+                        string loopIP = "";
+
+                        // Addresses are made within the start's subnet only, so a range whose end
+                        // lies elsewhere or is written otherwise stops at .255.
+                        while (loopIP.ToString() != endIP && Convert.ToInt32(startIPDat[3]) + currIPCnt <= 255)
+                        {
+                            loopIP = startIPDat[0] + "." + startIPDat[1] + "." + startIPDat[2] + "." + (Convert.ToInt32(startIPDat[3]) + currIPCnt);
+                            object theQuery = loopIP;
+                            Thread pingThread = new Thread(new ParameterizedThreadStart(OnTimedEvent));
+                            pingThread.Start(theQuery);
+                            currIPCnt++;
+                        }
                     }
+                    catch (Exception e)
+                    {
+                    }
+                    System.Threading.Thread.Sleep(30000);
+                    currIPrng++;
                 }
-                catch (Exception e)
-                {
-                }
-                System.Threading.Thread.Sleep(30000);
-                currIPrng++;
+
+
+                System.Threading.Thread.Sleep(timeBetweenScans);
+
+                checkLogin();
+
+                //loop for ever
             }
-
-
-            System.Threading.Thread.Sleep(timeBetweenScans);
-
-            checkLogin();
-
-            //loop for ever
-            startScan();
 
 
 
@@ -867,6 +875,7 @@ namespace _velriLix
                                         {
                                             Microsoft.Win32.RegistryKey key2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\valraTor", true);
                                             key2.SetValue("fullAuditData", fullAuditQueues);
+                                            key2.Close();
                                             sendComputerToDatabase(theIP, theQueues[1]);
                                         }
                                         catch(Exception e){
@@ -1034,8 +1043,8 @@ namespace _velriLix
                                     internalCntr = 1;
                                     if (thisCountOut >= snmpRetries)
                                     {
-                                        //finihsed
-                                        throw new Exception("No response");
+                                        //finihsed: send what was collected
+                                        break;
                                     }
                                     else
                                     {
@@ -1169,7 +1178,7 @@ namespace _velriLix
                 theHTTPRequest.KeepAlive = false;
                 theHTTPRequest.Method = "POST";
 
-                thePostData = "theIP=" + theIP + "&theHostName=" + theHostName + "&location=" + ourLocation + "&userID=" + userID + "&version=" + version;
+                thePostData = "theIP=" + WebUtility.UrlEncode(theIP) + "&theHostName=" + WebUtility.UrlEncode(theHostName) + "&location=" + WebUtility.UrlEncode(ourLocation) + "&userID=" + WebUtility.UrlEncode(userID) + "&version=" + WebUtility.UrlEncode(version);
                 var encoding = new ASCIIEncoding();
                 byte[] data = encoding.GetBytes(thePostData);
 
@@ -1241,7 +1250,7 @@ namespace _velriLix
                 theHTTPRequest.Method = "POST";
 
                 string splitUpData = BreakItUp(theData);
-                thePostData = "theMac=" + thisMac + "&theName=" + thisName + "&location=" + ourLocation + "&thisIP=" + thisIP + "&userID=" + userID + "&version=" + version + splitUpData;
+                thePostData = "theMac=" + WebUtility.UrlEncode(thisMac) + "&theName=" + WebUtility.UrlEncode(thisName) + "&location=" + WebUtility.UrlEncode(ourLocation) + "&thisIP=" + WebUtility.UrlEncode(thisIP) + "&userID=" + WebUtility.UrlEncode(userID) + "&version=" + WebUtility.UrlEncode(version) + splitUpData;
                 var encoding = new ASCIIEncoding();
                 byte[] data = encoding.GetBytes(thePostData);
 
@@ -1281,7 +1290,7 @@ namespace _velriLix
             int cntrPointer = 0;
             if (data.Length > maxCntr)
             {
-                retVal = retVal + "&theData" + cntrPointer + "=" + data.Substring(0, maxCntr);
+                retVal = retVal + "&theData" + cntrPointer + "=" + WebUtility.UrlEncode(data.Substring(0, maxCntr));
                 cntrPointer++;
                 data = data.Substring(maxCntr);
 
@@ -1291,7 +1300,7 @@ namespace _velriLix
                     {
                         maxCntr = data.Length;
                     }
-                    retVal = retVal + "&theData" + cntrPointer + "=" + data.Substring(0, maxCntr);
+                    retVal = retVal + "&theData" + cntrPointer + "=" + WebUtility.UrlEncode(data.Substring(0, maxCntr));
                     data = data.Substring(maxCntr);
                     cntrPointer++;
                 }
@@ -1299,7 +1308,7 @@ namespace _velriLix
             }
             else
             {
-                retVal = retVal + "&theData" + cntrPointer + "=" + data;
+                retVal = retVal + "&theData" + cntrPointer + "=" + WebUtility.UrlEncode(data);
             }
             data = null;
 

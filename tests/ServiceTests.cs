@@ -2,7 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
+using Microsoft.Win32;
 using Xunit;
 
 public class DemoAccountRun : IDisposable
@@ -48,7 +54,7 @@ public class DemoAccountTests : IClassFixture<DemoAccountRun>
         Assert.True(data.Length > 300);
         Assert.StartsWith("1.3.6.1.2.1.1.1.0::::::Stand-in|Laser|5000|printer|agent;;;;;;1.3.6.1.2.1.1.3.0::::::", data);
         Assert.Contains(";;;;;;1.3.6.1.2.1.1.4.0::::::admin@example.com;;;;;;1.3.6.1.2.1.1.5.0::::::printer-standin;;;;;;"
-            + "1.3.6.1.2.1.1.6.0::::::Print|room;;;;;;1.3.6.1.2.1.1.2.0::::::1.3.6.1.4.1.8072.3.2.10;;;;;;"
+            + "1.3.6.1.2.1.1.6.0::::::Print|&|copy|room;;;;;;1.3.6.1.2.1.1.2.0::::::1.3.6.1.4.1.8072.3.2.10;;;;;;"
             + "----------------------!!----------------------00-00-3B-7E-00-00-2E-EB-00-00-0C-93-00-00-03-74", data);
     }
 
@@ -117,6 +123,53 @@ public class ServiceTests
             Assert.Contains("1.3.6.1.2.1.1.5.0::::::printer-standin;;;;;;", data);
             Assert.Contains("1.3.6.1.2.1.25.3.2.1.2.1::::::1.3.6.1.2.1.25.3.1.5;;;;;;", data);
             Assert.Contains(";;;;;;----------------------!!----------------------00-00-3B-7E", data);
+        }
+    }
+
+    [Fact]
+    public void FullMibWalkSendsWhatItGotWhenThePrinterFallsSilent()
+    {
+        // A printer on 127.0.0.4 that passes its first eight requests to the stand-in agent:
+        // the device type, name and MAC, then five steps of the walk. Then it falls silent.
+        using (var printer = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.4"), 161)))
+        using (var agent = new UdpClient { Client = { ReceiveTimeout = 2000 } })
+        {
+            new Thread(() =>
+            {
+                try
+                {
+                    for (int i = 0; i < 8; i++)
+                    {
+                        IPEndPoint from = null, agentEnd = null;
+                        byte[] request = printer.Receive(ref from);
+                        agent.Send(request, request.Length, "127.0.0.2", 161);
+                        byte[] reply = agent.Receive(ref agentEnd);
+                        printer.Send(reply, reply.Length, from);
+                    }
+                }
+                catch (Exception) { }
+            }).Start();
+
+            using (var run = new ServiceRun("silent@example.com"))
+            {
+                var record = ServiceRun.WaitFor(() => run.Records("addData").FirstOrDefault(), 30);
+
+                Assert.NotNull(record);
+                Assert.StartsWith("1.3.6.1.2.1.1.1.0::::::Stand-in|Laser|5000|printer|agent;;;;;;", (string)record["data"]);
+            }
+        }
+    }
+
+    [Fact]
+    public void ScanGoesOnPastARangeThatEndsInAnotherSubnet()
+    {
+        using (var run = new ServiceRun("ranges@example.com"))
+        {
+            // The second range starts after the first and a 30-second pause.
+            var record = ServiceRun.WaitFor(() => run.Records("addData").FirstOrDefault(), 45);
+
+            Assert.NotNull(record);
+            Assert.Equal("127.0.0.2", record["thisIP"]);
         }
     }
 
