@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration.Install;
+using System.Security.Cryptography;
 using System.ServiceProcess;
+using System.Text;
 using Microsoft.Win32;
 
 namespace _velriLix
@@ -69,7 +71,8 @@ namespace _velriLix
 
         /// <summary>
         /// Runs only after the install has committed, so both services are registered before they
-        /// are started. The account comes from the "email" and "password" installer parameters.
+        /// are started. The account comes from the "email" and "password" installer parameters; the
+        /// password is stored encrypted for this machine (DPAPI), not as plain text.
         /// </summary>
         private void ProjectInstaller_Committed(object sender, System.Configuration.Install.InstallEventArgs e)
         {
@@ -82,11 +85,12 @@ namespace _velriLix
             // earlier ones.
             if (key == null) { key = Registry.LocalMachine.CreateSubKey("Software\\valraTor"); }
             key.SetValue("Username",email);
-            key.SetValue("Password", password);
+            key.SetValue("Password", ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.LocalMachine));
             key.SetValue("Location", "HQ");
             key.SetValue("version", "0.0.9.7");
             key.SetValue("updaterVersion", "0.0.0.0");
             key.SetValue("useSSL", 1);
+            key.Close();
 
             // Start does not wait for the Running state. It throws if no service with this name is
             // installed.
@@ -94,12 +98,14 @@ namespace _velriLix
             TimeSpan timeout = TimeSpan.FromMilliseconds(5000);
             sc.Start();
 
+            sc.Close();
             sc = null;
 
             sc = new System.ServiceProcess.ServiceController("3DPVUPSVC");
              timeout = TimeSpan.FromMilliseconds(5000);
             sc.Start();
 
+            sc.Close();
             sc = null;
         }
     }

@@ -468,7 +468,7 @@ namespace _velriLix
                 if (key.GetValue("Username") != null && key.GetValue("Password") != null)
                 {
                     username = key.GetValue("Username").ToString();
-                    password = key.GetValue("Password").ToString();
+                    password = Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect((byte[])key.GetValue("Password"), null, System.Security.Cryptography.DataProtectionScope.LocalMachine));
                 }
 
                 if (key.GetValue("auditUsername") != null && key.GetValue("auditPassword") != null)

@@ -31,6 +31,8 @@ namespace System.ServiceProcess
 
         public void Refresh() { }
 
+        public void Close() { }
+
         public void Start()
         {
             SetStatus(ServiceControllerStatus.Running);

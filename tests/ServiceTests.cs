@@ -90,7 +90,8 @@ public class ServiceTests
         ServiceRun.Install("installer@example.com", "pa55word");
 
         Assert.Equal("installer@example.com", ServiceRun.Registry("Username"));
-        Assert.Equal("pa55word", ServiceRun.Registry("Password"));
+        using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\valraTor"))
+            Assert.Equal("pa55word", Encoding.UTF8.GetString(ProtectedData.Unprotect((byte[])key.GetValue("Password"), null, DataProtectionScope.LocalMachine)));
         Assert.Equal("HQ", ServiceRun.Registry("Location"));
         Assert.Equal("0.0.9.7", ServiceRun.Registry("version"));
         Assert.Equal("0.0.0.0", ServiceRun.Registry("updaterVersion"));
