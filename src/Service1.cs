@@ -61,7 +61,7 @@ namespace _velriLix
         private int snmpRetries = 10;
         private int snmpTimeout = 500;
         private string snmpScanData;
-        private string fullAuditQueues;
+        private string fullAuditData;
         private string auditLevel = "0";
         private string downloadFullMibs;
         private ServiceController thisService = new ServiceController("valraTor");
@@ -298,14 +298,14 @@ namespace _velriLix
                                 theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
                                 Client.Proxy = theProxy;
                             }
-                            int doChange = 0;
+                            int updateFailed = 0;
                             try
                             {
                                 Client.DownloadFile(remoteSyncService, localSyncService);
                             }
                             catch (Exception e)
                             {
-                                doChange = 1;
+                                updateFailed = 1;
                             }
 
 
@@ -316,10 +316,10 @@ namespace _velriLix
                             }
                             catch (Exception e)
                             {
-                                doChange = 1;
+                                updateFailed = 1;
                             }
 
-                            if (doChange == 0)
+                            if (updateFailed == 0)
                             {
                                 key.SetValue("updaterVersion", latestVer);
                             }
@@ -575,7 +575,7 @@ namespace _velriLix
 
 
 
-            String returnJSONText;
+            String returnHTTPText;
             string[] returnElements = null;
             System.Net.HttpWebRequest theHTTPRequest = null;
             string thePostData;
@@ -632,7 +632,7 @@ namespace _velriLix
             Stream theResponseStream = theHTTPResponse.GetResponseStream();
 
 
-            returnJSONText = "";
+            returnHTTPText = "";
             int count = 0;
 
             do
@@ -644,7 +644,7 @@ namespace _velriLix
                 if (count != 0)
                 {
                     // translate from bytes to ASCII text
-                    returnJSONText = returnJSONText + System.Text.Encoding.ASCII.GetString(readBuff, 0, count).ToString();
+                    returnHTTPText = returnHTTPText + System.Text.Encoding.ASCII.GetString(readBuff, 0, count).ToString();
                 }
             }
             while (count > 0);
@@ -655,10 +655,10 @@ namespace _velriLix
             //parse the response to see the user exists
             userID = "0";
             int retVal = 0;
-            if (returnJSONText.Length > 2)
+            if (returnHTTPText.Length > 2)
             {
                 //      0|0~0~0~0~0~0|300|500|5|500|5.3.6.1.2.1.1.1>5.3.6.1.2.1.1.18>5.3.6.1.2.1.1.20>5.3.6.1.2.1.1.21>5.3.6.1.2.1.1.6>5.3.6.1.2.1.1.7|0|0
-                returnElements = returnJSONText.Split('|');
+                returnElements = returnHTTPText.Split('|');
                 if (returnElements.Length >= 9)
                 {
                     userID = returnElements[0];
@@ -683,7 +683,7 @@ namespace _velriLix
                 retVal = 1;
             }
 
-            returnJSONText = null;
+            returnHTTPText = null;
             returnElements = null;
 
             if ((userID == "0" && retVal == 0) || retVal == 1)
@@ -728,7 +728,7 @@ namespace _velriLix
                         {
                             loopIP = startIPDat[0] + "." + startIPDat[1] + "." + startIPDat[2] + "." + (Convert.ToInt32(startIPDat[3]) + currIPCnt);
                             object theQuery = loopIP;
-                            Thread pingThread = new Thread(new ParameterizedThreadStart(OnTimedEvent));
+                            Thread pingThread = new Thread(new ParameterizedThreadStart(pingHost));
                             pingThread.Start(theQuery);
                             currIPCnt++;
                         }
@@ -752,7 +752,7 @@ namespace _velriLix
 
         }
 
-        private void OnTimedEvent(Object options)
+        private void pingHost(Object options)
         {
 
             string theIP = options.ToString();
@@ -792,9 +792,9 @@ namespace _velriLix
 
             string s = theIP;
             string returnedHostName = "";
-            int mainRetVal = 0;
+            int isPrinter = 0;
             string mac = "";
-            string test = "";
+            string deviceType = "";
             string extraData="";
 
             SNMPSocket socket = new SNMPSocket();
@@ -809,26 +809,26 @@ namespace _velriLix
                 //1.3.6.1.2.1.25.3.2.1.2.1 hrDeviceType
                 packet.ObjectID = "1.3.6.1.2.1.25.3.2.1.2.1";
                 packet = socket.Send(s, packet);
-                test = Convert.ToString(packet.Value);
+                deviceType = Convert.ToString(packet.Value);
                 packet = null;
             }
-            catch (Exception dtype)
+            catch (Exception e)
             {
 
             }
 
 
 
-            if (test == "host.hrDevice.hrDeviceTypes.hrDevicePrinter" || test == "1.3.6.1.2.1.25.3.1.5")
+            if (deviceType == "host.hrDevice.hrDeviceTypes.hrDevicePrinter" || deviceType == "1.3.6.1.2.1.25.3.1.5")
             {
-                mainRetVal = 1;
+                isPrinter = 1;
                 if (scanType == 0)
                 {
                     try
                     {
                         printersFoundDat.Add(theIP);
                     }
-                    catch (Exception ak)
+                    catch (Exception e)
                     {
 
                     }
@@ -846,37 +846,37 @@ namespace _velriLix
                         localDeviceQuery theQuery = new localDeviceQuery();
                         theQuery.username = auditUsername;
                         theQuery.password = auditPassword;
-                        string theModelData = theQuery.getLocalDevice(theIP);
+                        string theNameData = theQuery.getLocalDevice(theIP);
                         theQuery = null;
                         
-                        if (theModelData.IndexOf("[ERROR]") >= 0)
+                        if (theNameData.IndexOf("[ERROR]") >= 0)
                         { 
                         
                         }
 
-                        if (theModelData.IndexOf("[OK]") >= 0)
+                        if (theNameData.IndexOf("[OK]") >= 0)
                         {
-                            string[] theQueues=System.Text.RegularExpressions.Regex.Split(theModelData, "::::");
+                            string[] theNameParts=System.Text.RegularExpressions.Regex.Split(theNameData, "::::");
                            
                             //don't duplicate; one ping thread at a time, so no host is lost
                             lock (this)
                             try
                             {
-                                if (fullAuditQueues == null)
+                                if (fullAuditData == null)
                                 {
-                                    fullAuditQueues = "";
+                                    fullAuditData = "";
                                 }
                                 {
-                                    if (fullAuditQueues.IndexOf("[[[" + theIP + "::::" + theQueues[1] + "]]]") < 0)
+                                    if (fullAuditData.IndexOf("[[[" + theIP + "::::" + theNameParts[1] + "]]]") < 0)
                                     {
-                                        fullAuditQueues = fullAuditQueues + "[[[" + theIP + "::::" + theQueues[1] + "]]]";
+                                        fullAuditData = fullAuditData + "[[[" + theIP + "::::" + theNameParts[1] + "]]]";
                                         //write to db
                                         try
                                         {
                                             Microsoft.Win32.RegistryKey key2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\valraTor", true);
-                                            key2.SetValue("fullAuditData", fullAuditQueues);
+                                            key2.SetValue("fullAuditData", fullAuditData);
                                             key2.Close();
-                                            sendComputerToDatabase(theIP, theQueues[1]);
+                                            sendComputerToDatabase(theIP, theNameParts[1]);
                                         }
                                         catch(Exception e){
 
@@ -905,9 +905,9 @@ namespace _velriLix
 
             }
 
-            if (mainRetVal == 1)
+            if (isPrinter == 1)
             {
-                int runIt = 0;
+                int giveUp = 0;
                 //get computer name -
                 try
                 {
@@ -919,11 +919,11 @@ namespace _velriLix
                     returnedHostName = packet.Value.ToString().Replace(' ', '|');
                     packet = null;
                 }
-                catch (Exception docnerr)
+                catch (Exception e)
                 {
-                    runIt = 1;
+                    giveUp = 1;
                 }
-                if (runIt == 0)
+                if (giveUp == 0)
                 {
                     int i = 1;
                     do
@@ -940,7 +940,7 @@ namespace _velriLix
                                 mac = Convert.ToString(packet.Value);
                                 packet = null;
                             }
-                            catch (Exception x)
+                            catch (Exception e)
                             {
                             }
                         }
@@ -951,12 +951,12 @@ namespace _velriLix
                     //if no mac address -- exit
                     if (mac == "")
                     {
-                        runIt = 1;
+                        giveUp = 1;
                     }
                 }
 
 
-                if (runIt == 0)
+                if (giveUp == 0)
                 {
 
                     if (downloadFullMibs!="1")
@@ -964,39 +964,39 @@ namespace _velriLix
                         //if we downloadFullMibs =="0" then use snmpScanData                    
                         string prevObject = "1.3";
                         string rootObject = "1.3";
-                        string mytext = "";
-                        int thisCountOut = 0;
-                        int internalCntr = 0;
-                        string[] theESPLs = snmpScanData.Split('>');
-                        int totESPLCnt = theESPLs.Length;
+                        string theValue = "";
+                        int failedTries = 0;
+                        int queryFailed = 0;
+                        string[] theOIDs = snmpScanData.Split('>');
+                        int totOIDCnt = theOIDs.Length;
 
-                        for (int i = 0; i < totESPLCnt; i++)
+                        for (int i = 0; i < totOIDCnt; i++)
                         {
 
-                            internalCntr = 0;
+                            queryFailed = 0;
                             try
                             {
                                 packet = new SNMPPacket();
                                 packet.PacketType = SnmpType.GetRequestPDU;
                                 packet.Community = "public";
-                                packet.ObjectID = theESPLs[i];
+                                packet.ObjectID = theOIDs[i];
                                 packet = socket.Send(theIP, packet);
-                                mytext = Convert.ToString(packet.Value).Replace(' ', '|');
+                                theValue = Convert.ToString(packet.Value).Replace(' ', '|');
                                 prevObject = packet.ObjectID;
                                 packet = null;
                             }
                             catch(Exception e)
                             {
-                                System.Diagnostics.Trace.WriteLine("OOPS " + i + "/" + totESPLCnt + "/" + e.ToString());
-                                internalCntr = 1;
+                                System.Diagnostics.Trace.WriteLine("OOPS " + i + "/" + totOIDCnt + "/" + e.ToString());
+                                queryFailed = 1;
                             }
 
 
-                            if (internalCntr == 0)
+                            if (queryFailed == 0)
                             {
                                 try
                                 {
-                                    extraData = extraData + theESPLs[i] + "::::::" + CleanString(mytext) + ";;;;;;";
+                                    extraData = extraData + theOIDs[i] + "::::::" + CleanString(theValue) + ";;;;;;";
                                 }
                                 catch (Exception e)
                                 {
@@ -1004,7 +1004,7 @@ namespace _velriLix
                                 }
                             }
 
-                            mytext = null;
+                            theValue = null;
                         }
                     }
                     else
@@ -1012,17 +1012,17 @@ namespace _velriLix
                         //if downloadFullMibs =="1" then walk the full mib
                         string prevObject = "1.3";
                         string rootObject = "1.3";
-                        string mytext = "";
-                        int thisCountOut = 0;
-                        int internalCntr = 0;
+                        string theValue = "";
+                        int failedTries = 0;
+                        int queryFailed = 0;
 
                         //get root object 1.3 and this is the end value
 
                         while (true)
                         {
-                            mytext = "";
-                            internalCntr = 0;//
-                            string mytextReset = prevObject;
+                            theValue = "";
+                            queryFailed = 0;//
+                            string lastObject = prevObject;
                             try
                             {
                                 //walk the mib - so we're traversing blind 1.3.6.1.2... 1.3.6.1.2.1... ... and so on until no response      
@@ -1033,30 +1033,30 @@ namespace _velriLix
                                     packet.Community = "public";
                                     packet.ObjectID = prevObject;
                                     packet = socket.Send(theIP, packet);
-                                    mytext = Convert.ToString(packet.Value).Replace(' ', '|');
+                                    theValue = Convert.ToString(packet.Value).Replace(' ', '|');
                                     prevObject = packet.ObjectID;
                                     packet = null;
 
                                 }
                                 catch
                                 {
-                                    internalCntr = 1;
-                                    if (thisCountOut >= snmpRetries)
+                                    queryFailed = 1;
+                                    if (failedTries >= snmpRetries)
                                     {
                                         //finihsed: send what was collected
                                         break;
                                     }
                                     else
                                     {
-                                        thisCountOut++;
+                                        failedTries++;
                                     }
                                 }
 
 
-                                if (internalCntr == 0)
+                                if (queryFailed == 0)
                                 {
-                                    thisCountOut = 0;
-                                    if (mytextReset == prevObject)
+                                    failedTries = 0;
+                                    if (lastObject == prevObject)
                                     {
                                         break;
                                     }
@@ -1068,7 +1068,7 @@ namespace _velriLix
 
                                     try
                                     {
-                                        extraData = extraData + prevObject + "::::::" + CleanString(mytext) + ";;;;;;";
+                                        extraData = extraData + prevObject + "::::::" + CleanString(theValue) + ";;;;;;";
                                     }
                                     catch (Exception e)
                                     {
@@ -1080,7 +1080,7 @@ namespace _velriLix
                             {
                                 throw;
                             }
-                            mytext = null;
+                            theValue = null;
                         }
                     }
 
