@@ -32,8 +32,6 @@ namespace _velriLix
         private string auditUsername;
         private string auditPassword;
         private string[] ipData;
-        private string[] startIPDat;
-        private string endIP;
         private int currIPrng;
         private Thread workerThread;
         private Thread checkerThread;
@@ -43,7 +41,6 @@ namespace _velriLix
         private int totIPrng = 0;
         private string ourCurrentIP;
         private string ourLocation;
-        private int doUpdate = 0;
         private string proxyAddress;
         private string proxyPort;
         private string proxyType;
@@ -52,7 +49,6 @@ namespace _velriLix
         private string thisComputerHostName;
         private string initIPDat = "";
         private ArrayList printersFoundDat;
-        private int timesScanned = 0;
         private string useSSL = "0";
         private string uri = "";
         private int checkForUpdatesTimer = 60000;
@@ -64,7 +60,6 @@ namespace _velriLix
         private string fullAuditData;
         private string auditLevel = "0";
         private string downloadFullMibs;
-        private ServiceController thisService = new ServiceController("valraTor");
 
 
         protected override void OnStart(string[] args)
@@ -209,7 +204,7 @@ namespace _velriLix
                     if (proxyType == "1")
                     {
                         IWebProxy theProxy = WebRequest.GetSystemWebProxy();
-                        theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
+                        theProxy.Credentials = CredentialCache.DefaultCredentials;
                         theHTTPRequest.Proxy = theProxy;
                     }
                     theHTTPRequest.KeepAlive = false;
@@ -242,7 +237,7 @@ namespace _velriLix
                         if (count != 0)
                         {
                             // translate from bytes to ASCII text
-                            returnHTTPText = returnHTTPText + System.Text.Encoding.ASCII.GetString(readBuff, 0, count).ToString();
+                            returnHTTPText = returnHTTPText + System.Text.Encoding.ASCII.GetString(readBuff, 0, count);
                         }
                     }
                     while (count > 0);
@@ -295,7 +290,7 @@ namespace _velriLix
                             if (proxyType == "1")
                             {
                                 IWebProxy theProxy = WebRequest.GetSystemWebProxy();
-                                theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
+                                theProxy.Credentials = CredentialCache.DefaultCredentials;
                                 Client.Proxy = theProxy;
                             }
                             int updateFailed = 0;
@@ -337,7 +332,6 @@ namespace _velriLix
                 //if server is stopped - start it
                 if (thisService.Status != ServiceControllerStatus.Running)
                 {
-                    TimeSpan timeout = TimeSpan.FromMilliseconds(5000);
                     try
                     {
                         thisService.Start();
@@ -349,7 +343,7 @@ namespace _velriLix
                 }
 
 
-                // Do nothing for checkForUpdatesTimer seconds.
+                // Do nothing for checkForUpdatesTimer milliseconds.
                 System.Threading.Thread.Sleep(checkForUpdatesTimer);
 
             }
@@ -370,7 +364,6 @@ namespace _velriLix
                         //restart worker thread
                         try
                         {
-                            System.Threading.ThreadState theStatus=workerThread.ThreadState;
                             ThreadStart job = new ThreadStart(mainThread);
                             workerThread = new Thread(job);
                             workerThread.Name = "WorkerThread";
@@ -388,7 +381,6 @@ namespace _velriLix
                         //restart updater thread
                         try
                         {
-                            System.Threading.ThreadState theStatus = checkUpdaterThread.ThreadState;
                             ThreadStart job = new ThreadStart(checkUpdaterVer);
                             checkUpdaterThread = new Thread(job);
                             checkUpdaterThread.Name = "UpdaterThread";
@@ -413,7 +405,7 @@ namespace _velriLix
         protected void mainThread()
         {
             string serverIP = "";
-            thisComputerHostName = System.Net.Dns.GetHostName().ToString();
+            thisComputerHostName = System.Net.Dns.GetHostName();
 
             IPHostEntry IPHost = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
             foreach (IPAddress addr in IPHost.AddressList)
@@ -606,7 +598,7 @@ namespace _velriLix
             if (proxyType == "1")
             {
                 IWebProxy theProxy = WebRequest.GetSystemWebProxy();
-                theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
+                theProxy.Credentials = CredentialCache.DefaultCredentials;
                 theHTTPRequest.Proxy = theProxy;
             }
             theHTTPRequest.KeepAlive = false;
@@ -644,7 +636,7 @@ namespace _velriLix
                 if (count != 0)
                 {
                     // translate from bytes to ASCII text
-                    returnHTTPText = returnHTTPText + System.Text.Encoding.ASCII.GetString(readBuff, 0, count).ToString();
+                    returnHTTPText = returnHTTPText + System.Text.Encoding.ASCII.GetString(readBuff, 0, count);
                 }
             }
             while (count > 0);
@@ -724,12 +716,11 @@ namespace _velriLix
 
                         // Addresses are made within the start's subnet only, so a range whose end
                         // lies elsewhere or is written otherwise stops at .255.
-                        while (loopIP.ToString() != endIP && Convert.ToInt32(startIPDat[3]) + currIPCnt <= 255)
+                        while (loopIP != endIP && Convert.ToInt32(startIPDat[3]) + currIPCnt <= 255)
                         {
                             loopIP = startIPDat[0] + "." + startIPDat[1] + "." + startIPDat[2] + "." + (Convert.ToInt32(startIPDat[3]) + currIPCnt);
-                            object theQuery = loopIP;
                             Thread pingThread = new Thread(new ParameterizedThreadStart(pingHost));
-                            pingThread.Start(theQuery);
+                            pingThread.Start(loopIP);
                             currIPCnt++;
                         }
                     }
@@ -788,9 +779,6 @@ namespace _velriLix
         {
 
 
-            string[] cleanQueues = new string[8];
-
-            string s = theIP;
             string returnedHostName = "";
             int isPrinter = 0;
             string mac = "";
@@ -808,7 +796,7 @@ namespace _velriLix
                 packet.Community = "public";
                 //1.3.6.1.2.1.25.3.2.1.2.1 hrDeviceType
                 packet.ObjectID = "1.3.6.1.2.1.25.3.2.1.2.1";
-                packet = socket.Send(s, packet);
+                packet = socket.Send(theIP, packet);
                 deviceType = Convert.ToString(packet.Value);
                 packet = null;
             }
@@ -837,11 +825,11 @@ namespace _velriLix
             else
             {
                 
-                //if it's not a printer and it's a deep audit scan and we have print client creds
+                //if it's not a printer and it's a deep audit scan
                 if (scanType==0 && auditLevel=="1"){
                     try
                     {
-                        //get system.printing queues from client computer
+                        //name the host by reverse DNS
 
                         localDeviceQuery theQuery = new localDeviceQuery();
                         theQuery.username = auditUsername;
@@ -915,7 +903,7 @@ namespace _velriLix
                     packet.PacketType = SnmpType.GetRequestPDU;
                     packet.Community = "public";
                     packet.ObjectID = "1.3.6.1.2.1.25.3.2.1.3.1";
-                    packet = socket.Send(s, packet);
+                    packet = socket.Send(theIP, packet);
                     returnedHostName = packet.Value.ToString().Replace(' ', '|');
                     packet = null;
                 }
@@ -936,7 +924,7 @@ namespace _velriLix
                                 packet.PacketType = SnmpType.GetRequestPDU;
                                 packet.Community = "public";
                                 packet.ObjectID = "1.3.6.1.2.1.2.2.1.6." + i;
-                                packet = socket.Send(s, packet);
+                                packet = socket.Send(theIP, packet);
                                 mac = Convert.ToString(packet.Value);
                                 packet = null;
                             }
@@ -962,10 +950,7 @@ namespace _velriLix
                     if (downloadFullMibs!="1")
                     {
                         //if we downloadFullMibs =="0" then use snmpScanData                    
-                        string prevObject = "1.3";
-                        string rootObject = "1.3";
                         string theValue = "";
-                        int failedTries = 0;
                         int queryFailed = 0;
                         string[] theOIDs = snmpScanData.Split('>');
                         int totOIDCnt = theOIDs.Length;
@@ -982,7 +967,6 @@ namespace _velriLix
                                 packet.ObjectID = theOIDs[i];
                                 packet = socket.Send(theIP, packet);
                                 theValue = Convert.ToString(packet.Value).Replace(' ', '|');
-                                prevObject = packet.ObjectID;
                                 packet = null;
                             }
                             catch(Exception e)
@@ -1021,7 +1005,7 @@ namespace _velriLix
                         while (true)
                         {
                             theValue = "";
-                            queryFailed = 0;//
+                            queryFailed = 0;
                             string lastObject = prevObject;
                             try
                             {
@@ -1043,7 +1027,7 @@ namespace _velriLix
                                     queryFailed = 1;
                                     if (failedTries >= snmpRetries)
                                     {
-                                        //finihsed: send what was collected
+                                        //finished: send what was collected
                                         break;
                                     }
                                     else
@@ -1172,7 +1156,7 @@ namespace _velriLix
                 if (proxyType == "1")
                 {
                     IWebProxy theProxy = WebRequest.GetSystemWebProxy();
-                    theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
+                    theProxy.Credentials = CredentialCache.DefaultCredentials;
                     theHTTPRequest.Proxy = theProxy;
                 }
                 theHTTPRequest.KeepAlive = false;
@@ -1243,7 +1227,7 @@ namespace _velriLix
                 if (proxyType == "1")
                 {
                     IWebProxy theProxy = WebRequest.GetSystemWebProxy();
-                    theProxy.Credentials = (NetworkCredential)CredentialCache.DefaultCredentials;
+                    theProxy.Credentials = CredentialCache.DefaultCredentials;
                     theHTTPRequest.Proxy = theProxy;
                 }
                 theHTTPRequest.KeepAlive = false;
