@@ -211,7 +211,7 @@ namespace _velriLix
 
             int Pos = 0;
 
-            Packet[Pos++] = 2;
+            Packet[Pos++] = (Byte)SnmpType.Integer;
 
             for (int n = 0; n < B.Count; n++)
                 Packet[Pos++] = (Byte)B[n];
@@ -235,7 +235,7 @@ namespace _velriLix
 
             int Pos = 0;
 
-            Packet[Pos++] = 4;
+            Packet[Pos++] = (Byte)SnmpType.OctetString;
 
             for (int n = 0; n < B.Count; n++)
                 Packet[Pos++] = (Byte)B[n];
@@ -251,7 +251,7 @@ namespace _velriLix
 
             Byte[] Packet = new Byte[2];
 
-            Packet[0] = 5;
+            Packet[0] = (Byte)SnmpType.Null;
             Packet[1] = 0;
 
             return Packet;
@@ -298,7 +298,7 @@ namespace _velriLix
 
             Pos = 0;
 
-            Packet[Pos++] = 6;
+            Packet[Pos++] = (Byte)SnmpType.ObjectIdentifier;
 
             for (int n = 0; n < B.Count; n++)
                 Packet[Pos++] = (Byte)B[n];
@@ -411,7 +411,7 @@ namespace _velriLix
         private String GetSNMPString(ref Byte[] Packet, ref int Pos)
         {
             int k;
-            if (Packet[Pos++] != 4)
+            if (Packet[Pos++] != (int)SnmpType.OctetString)
                 throw new Exception("ASN.1 String expected.");
 
             int arr1, arr2;
@@ -486,7 +486,7 @@ namespace _velriLix
         private String GetSNMPNull(ref Byte[] Packet, ref int Pos)
         {
 
-            if (Packet[Pos++] != 5)
+            if (Packet[Pos++] != (int)SnmpType.Null)
                 throw new Exception("ASN.1 Null expected.");
 
             // Skips the single length byte without checking it.
@@ -499,7 +499,7 @@ namespace _velriLix
         private String GetSNMPObjectID(ref Byte[] Packet, ref int Pos)
         {
 
-            if (Packet[Pos++] != 6)
+            if (Packet[Pos++] != (int)SnmpType.ObjectIdentifier)
                 throw new Exception("ASN.1 ObjectID expected.");
 
             int Len = GetSNMPLength(ref Packet, ref Pos);
@@ -548,7 +548,7 @@ namespace _velriLix
 
             // Tag 0x40 is the application IPAddress type. Each content byte is printed in decimal
             // and joined with dots.
-            if (Packet[Pos++] != 0x40) // returned by SNMP query
+            if (Packet[Pos++] != (int)SnmpType.IPAddress) // returned by SNMP query
                 throw new Exception("ASN.1 IPAddress expected.");
 
             int Len = GetSNMPLength(ref Packet, ref Pos);
