@@ -95,14 +95,12 @@ namespace _velriLix
             // Start does not wait for the Running state. It throws if no service with this name is
             // installed.
             System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController ( "valraTor");
-            TimeSpan timeout = TimeSpan.FromMilliseconds(5000);
             sc.Start();
 
             sc.Close();
             sc = null;
 
             sc = new System.ServiceProcess.ServiceController("3DPVUPSVC");
-             timeout = TimeSpan.FromMilliseconds(5000);
             sc.Start();
 
             sc.Close();

@@ -342,14 +342,11 @@ namespace _velriLix
             if (Len > 0x80)
             {
 
-                Int32 arr1, arr2;
                 Int32 n = (Len & 0x7f), Acc = 0;
 
                 for (int i = 0; i < n; i++)
                 {
-                    arr1 = Acc << 8;
-                    arr2 = Packet[Pos++];
-                     Acc = arr1 + arr2;
+                    Acc = (Acc << 8) + Packet[Pos++];
                 }
 
                 Len = Acc;
@@ -370,14 +367,11 @@ namespace _velriLix
                 throw new Exception("ASN.1 Integer expected.");
 
             int n = GetSNMPLength(ref Packet, ref Pos);
-            Int64 arr1, arr2;
             Int64 Value = 0;
 
             for (int i = 0; i < n; i++)
             {
-                arr1 = Value << 8;
-                arr2 = Packet[Pos++];
-                Value = arr1 + arr2;
+                Value = (Value << 8) + Packet[Pos++];
             }
 
             return Value;
@@ -394,14 +388,11 @@ namespace _velriLix
                 throw new Exception("ASN.1 Integer " + string.Format("0x{0:x}", Tag) + " expected.");
 
             int n = GetSNMPLength(ref Packet, ref Pos);
-            Int64 arr1, arr2;
             Int64 Value = 0;
 
             for (int i = 0; i < n; i++)
             {
-                arr1 = Value << 8;
-                arr2 = Packet[Pos++];
-                Value = arr1 + arr2;
+                Value = (Value << 8) + Packet[Pos++];
             }
 
             return Value;
@@ -410,11 +401,9 @@ namespace _velriLix
 
         private String GetSNMPString(ref Byte[] Packet, ref int Pos)
         {
-            int k;
             if (Packet[Pos++] != (int)SnmpType.OctetString)
                 throw new Exception("ASN.1 String expected.");
 
-            int arr1, arr2;
             Int32 Len = GetSNMPLength(ref Packet, ref Pos);
 
             // Special DateAndTime format
@@ -425,9 +414,7 @@ namespace _velriLix
                 // First tries the DateAndTime layout: a two-byte year, then month, day, hour,
                 // minute, second and an eighth byte. An index past the end throws, and the code
                 // falls through to plain decoding.
-                arr1 = Packet[Pos] * 0x100;
-                arr2 = Packet[Pos + 1];
-                Int32 Year = arr1 + arr2,
+                Int32 Year = Packet[Pos] * 0x100 + Packet[Pos + 1],
                     Month = Packet[Pos + 2],
                     Day = Packet[Pos + 3];
 
@@ -468,7 +455,7 @@ namespace _velriLix
             if (Len <= 8)
             {
 
-                for (k = Pos; k < Pos + Len - 1; k++)
+                for (int k = Pos; k < Pos + Len - 1; k++)
                     if (Packet[k] < 0x20)
                     {
                         Value = BitConverter.ToString(Packet, Pos, Len);

@@ -34,7 +34,7 @@ namespace _velriLix
 
                 // Uses the first resolved address and port 161, where SNMP agents listen.
                 IPEndPoint = new IPEndPoint(Entry.AddressList[0], 161);
-                EndPoint = (EndPoint)IPEndPoint;
+                EndPoint = IPEndPoint;
 
                 HostAddress = Host;
 
@@ -64,7 +64,7 @@ namespace _velriLix
 
             // Send request
 
-            Socket.SendTo(SNMP.GetBytes(), (EndPoint)IPEndPoint);
+            Socket.SendTo(SNMP.GetBytes(), IPEndPoint);
 
             // Receive response
 
@@ -72,7 +72,7 @@ namespace _velriLix
 
             // Blocks until a datagram arrives; a timeout throws SocketException. EndPoint is
             // overwritten with the sender's address.
-            int BytesReceived = Socket.ReceiveFrom(
+            Socket.ReceiveFrom(
                   Bytes
                 , ref EndPoint);
 

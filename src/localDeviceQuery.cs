@@ -22,7 +22,7 @@ namespace _velriLix
             try
             {
                 System.Net.IPHostEntry e = System.Net.Dns.GetHostEntry(theIP);
-                local = "[OK]::::" + e.HostName.ToString() + "::::";
+                local = "[OK]::::" + e.HostName + "::::";
 
             }
             catch (Exception x)
